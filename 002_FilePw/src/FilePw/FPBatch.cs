@@ -2126,9 +2126,9 @@ namespace FilePw
         public static void ExportLedger()
         {
             // Logs a warning first, then refuses to overwrite a CSV target that already looks like
-            // a ledger (-21). After the export, n is the number of rows written, records the
-            // total, and bad the count of rows that failed the MAC check; any bad row makes the
-            // exit code -11.
+            // a ledger (-21). After the export, n is the number of rows written, skipped the
+            // rows left out because their result is not SC, and bad the count of rows that failed
+            // the MAC check; any bad row makes the exit code -11.
             FPOther.ExecLog(FPMain.LogDQ + CultureControl.GetResString("CLS_LEDGER_EXPORT_WARN") + FPMain.LogDQ);
             if (File.Exists(ArgExportCsv) && PasswordLedger.LooksLikeLedger(ArgExportCsv))
             {
@@ -2138,9 +2138,9 @@ namespace FilePw
                 ExportExitCode = -21;
                 return;
             }
-            int bad, records;
+            int bad, skipped;
             int n = PasswordLedger.ExportCsv(ArgExportLedger, ArgExportCsv,
-                Environment.GetEnvironmentVariable("DRAVOLIX_LEDGER_PASSWORD"), out string msg, out bad, out records);
+                Environment.GetEnvironmentVariable("DRAVOLIX_LEDGER_PASSWORD"), out string msg, out bad, out skipped);
             if (n < 0)
             {
                 // Only a CSV write error names the output file and counts as a processing failure
@@ -2151,7 +2151,7 @@ namespace FilePw
                 ExportExitCode = csv ? -11 : -25; // 出力書込失敗は処理失敗
                 return;
             }
-            FPOther.ExecLog(FPMain.LogDQ + string.Format(CultureControl.GetResString("CLS_LEDGER_EXPORT_DONE"), n, records)
+            FPOther.ExecLog(FPMain.LogDQ + string.Format(CultureControl.GetResString("CLS_LEDGER_EXPORT_DONE"), n, skipped)
                 + " : " + ArgExportCsv + FPMain.LogDQ);
             if (bad > 0)
             {

@@ -16,7 +16,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Threading;
 using PID;
-using GlobalPIDValues = PID.PIDCore.GlobalPIDValues;
+using GlobalPIDValues = PIDCore.GlobalPIDValues;
 using MultiCommon;
 using Alsarex.Shared;
 using Alsarex.Formats;
@@ -45,6 +45,21 @@ namespace FilePw
 		public const int RET_CANT_PROSESS = -12;
 		public const int RET_TIMEOUT = -13;
 		public const int RET_FREELIMIT = -14;
+
+		/// <summary>
+		/// Results of the Office automation engines, equal to the RET_ codes they stand for. A
+		/// file that opens is reported as Write, the unprotected code.
+		/// </summary>
+		public enum ErrReturn
+		{
+			Read = RET_PROTECT,
+			Write = RET_UNPROTECT,
+			Success = RET_SET_SUCCESS,
+			ReadExist = RET_ALREADY_SET,
+			BadFile = RET_BAD_FILE,
+			Abend = RET_ERROR,
+			Time = RET_TIMEOUT,
+		}
 
 		/// <summary>
 		/// Limit per free-edition counter: with 10, the eleventh counted Word file gets

@@ -500,7 +500,7 @@ namespace FilePw
         private static byte[] DeriveKey(string master, byte[] salt, int iter)
         {
             byte[] pw = Encoding.UTF8.GetBytes(master);
-            try { return Rfc2898DeriveBytes.Pbkdf2(pw, salt, iter, HashAlgorithmName.SHA256, 64); }
+            try { using (var kdf = new Rfc2898DeriveBytes(pw, salt, iter, HashAlgorithmName.SHA256)) return kdf.GetBytes(64); }
             finally { Array.Clear(pw, 0, pw.Length); }
         }
 

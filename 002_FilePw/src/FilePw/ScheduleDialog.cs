@@ -8,7 +8,6 @@
  * options and the ScheduleSpec from Spec, asks about a missing folder, checks for a same-named
  * task and then calls TaskRegistrar.Register.
  */
-using DRAVOLIX.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
