@@ -21,8 +21,8 @@ namespace FilePw
         public const string KEY = "KEY";
         const long MAX_BYTES = 32L << 20;
 
-        static readonly Regex CardRx = new Regex(@"(?<![0-9])[0-9](?:[ -]?[0-9]){12,18}(?![0-9])", RegexOptions.Compiled);
-        static readonly Regex IdRx = new Regex(@"(?<![0-9])[0-9]{4}[ -]?[0-9]{4}[ -]?[0-9]{4}(?![0-9])", RegexOptions.Compiled);
+        static readonly Regex CardRx = new Regex(@"(?<![0-9][ -]?)[0-9](?:[ -]?[0-9]){12,18}(?![ -]?[0-9])", RegexOptions.Compiled);
+        static readonly Regex IdRx = new Regex(@"(?<![0-9][ -]?)[0-9]{4}[ -]?[0-9]{4}[ -]?[0-9]{4}(?![ -]?[0-9])", RegexOptions.Compiled);
         static readonly Regex KeyRx = new Regex(@"-----BEGIN (?:[A-Z]+ )?PRIVATE KEY-----|(?<![A-Z0-9])AKIA[0-9A-Z]{16}(?![A-Z0-9])|(?:password|passwd|pwd|パスワード)\s*[:=＝：]\s*\S+",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
         static readonly Regex TagRx = new Regex("<[^>]*>", RegexOptions.Compiled);
