@@ -10,6 +10,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 
 namespace FilePw
@@ -48,10 +49,14 @@ namespace FilePw
             return registrationSource == null || registrationSource == SOURCE;
         }
 
+        /// <summary>
+        /// A drive or UNC path (or, where the separator is a slash, a path from the root) with no
+        /// character a path cannot hold.
+        /// </summary>
         static bool IsFullPath(string path)
         {
-            try { return Path.IsPathRooted(path) && Path.GetFullPath(path) != null; }
-            catch (Exception) { return false; }
+            return path.IndexOfAny(Path.GetInvalidPathChars()) < 0 && path.IndexOfAny("*?\"<>|".ToCharArray()) < 0
+                && (Regex.IsMatch(path, @"^([A-Za-z]:[\\/]|\\\\[^\\])") || (Path.DirectorySeparatorChar == '/' && path.StartsWith("/")));
         }
 
         /// <summary>
