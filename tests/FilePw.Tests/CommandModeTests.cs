@@ -66,11 +66,14 @@ namespace FilePw.Tests
             string pdf = TestFiles.Pdf(File_("plain.pdf"));
             File.WriteAllText(File_("notes.txt"), "not a target");
 
-            Assert.Equal(0, Isolated.Command("/c:" + dir, "/l:" + log, "/sm"));
+            Assert.Equal(0, Isolated.Command("/c:" + dir, "/l:" + log, "/sm", "/csv"));
             string[] lines = Log();
             Assert.Contains("PR," + locked, lines);
             Assert.Contains("UP," + open, lines);
             Assert.Contains("UP," + pdf, lines);
+            string[] csv = File.ReadAllLines(Path.ChangeExtension(log, ".csv"));
+            Assert.Equal("\"Result\",\"Detail\",\"Path\"", csv[0]);
+            Assert.Contains("\"PR\",\"\",\"" + locked + "\"", csv);
         }
 
         [Fact]
