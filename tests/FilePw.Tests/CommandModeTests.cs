@@ -186,7 +186,7 @@ namespace FilePw.Tests
         [Fact]
         public void PurviewFindsASensitivityLabel()
         {
-            string labelled = TestFiles.Zip(File_("label.docx"), "[Content_Types].xml", "<Types/>",
+            string labelled = TestFiles.Zip(File_("label.docx"), "word/document.xml", "<w:document/>",
                 "docProps/custom.xml", "<Properties xmlns:vt=\"v\"><property name=\"MSIP_Label_12345678-1234-1234-1234-123456789012_Enabled\"><vt:lpwstr>true</vt:lpwstr></property></Properties>");
             Assert.Equal(0, Isolated.Command("/c:" + dir, "/pv", "/l:" + log, "/sm"));
             Assert.Contains("UP," + labelled + ",LB", Log());

@@ -52,6 +52,8 @@ namespace FilePw.Tests
             string locked = Write("locked.docx", OfficeCrypto.Encrypt(File.ReadAllBytes(plain), "secret"));
             Assert.Equal("-2", Code(plain, "WORD"));
             Assert.Equal("-1", Code(locked, "WORD"));
+            // A word-processing package named as a workbook contradicts its extension.
+            Assert.Equal("-7", Code(plain, "EXCEL"));
         }
 
         [Fact]

@@ -6,6 +6,7 @@
  */
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 
 namespace Alsarex.Shared
@@ -76,9 +77,11 @@ namespace Alsarex.Shared
                         return null;
                 }
             }
-            // An OOXML package that opens as a plain ZIP has no open password.
+            // An OOXML package that opens as a plain ZIP has no open password; its main part
+            // must lie in the kind's folder.
             if (head.Length >= 4 && head[0] == 'P' && head[1] == 'K' && head[2] == 3 && head[3] == 4)
-                return Result(UNPROTECT);
+                return HasPart(fileName, kind == "EXCEL" ? "xl/" : kind == "WORD" ? "word/" : "ppt/")
+                    ? Result(UNPROTECT) : Bad("CLS_ALL_MSG_BADFILE");
             if (!CompoundFile.IsCompoundFile(head)) return Bad("CLS_ALL_MSG_BADFILE");
             using (CompoundFile cf = new CompoundFile(fileName))
             {
@@ -91,6 +94,16 @@ namespace Alsarex.Shared
                     default: return CheckPpt(cf);
                 }
             }
+        }
+
+        private static bool HasPart(string fileName, string folder)
+        {
+            using (ZipArchive zip = ZipFile.OpenRead(fileName))
+            {
+                foreach (ZipArchiveEntry e in zip.Entries)
+                    if (e.FullName.Replace('\\', '/').TrimStart('/').StartsWith(folder, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+            return false;
         }
 
         /// <summary>
