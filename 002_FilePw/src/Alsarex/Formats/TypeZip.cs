@@ -37,14 +37,8 @@ namespace Alsarex.Formats
 
         public static string[] SetPasswordByType(string fileName, string passwordVal)
         {
-            string[] state;
-            try { state = FastCheck.Check(fileName, DRAVOLIXPrm.ZP_ENG) ?? CheckPasswordByType(fileName); }
-            catch (Exception ex) { return new string[] { FPMain.RET_ERROR.ToString(), ex.Message.Replace('\n', ' ') }; }
-            int code = int.Parse(state[0]);
-            if (code == FPMain.RET_PROTECT)
-                return new string[] { FPMain.RET_ALREADY_SET.ToString(), CultureControl.GetResString("CLS_ALL_MSG_ALREADY_READPW") };
-            if (code != FPMain.RET_UNPROTECT) return state;
-            return Rewrite(fileName, null, passwordVal);
+            return PasswordState.RefuseUnlessOpen(() => FastCheck.Check(fileName, DRAVOLIXPrm.ZP_ENG) ?? CheckPasswordByType(fileName))
+                ?? Rewrite(fileName, null, passwordVal);
         }
 
         /// <summary>
