@@ -49,7 +49,8 @@ namespace FilePw
         public static string ToUrl(string fullPath)
         {
             string p = fullPath.TrimEnd('\\', '/');
-            string mark = Directory.Exists(Path.Combine(p, RECORD_DIR)) ? Path.Combine(p, RECORD_DIR) : FindStoreMark(p, Directory.Exists);
+            // Searching from a name inside p makes p itself the first folder tried.
+            string mark = FindStoreMark(Path.Combine(p, RECORD_DIR), Directory.Exists);
             if (mark == null) return null;
             string store = Path.GetDirectoryName(mark);
             string rest = p.Substring(store.Length).Replace('\\', '/').TrimStart('/');

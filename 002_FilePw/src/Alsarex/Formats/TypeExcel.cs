@@ -115,7 +115,13 @@ namespace Alsarex.Formats
                     rnam = FPMain.GetRenName(fileName);
                     if (rnam == null)
                         return new string[] { ((int)FPMain.ErrReturn.Abend).ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") };
-                    File.Copy(fileName, rnam);
+                    // A failed copy leaves rnam to whoever holds that name: it is not deleted.
+                    try { File.Copy(fileName, rnam); }
+                    catch (Exception e)
+                    {
+                        FPOther.DebugLog(e.HResult, e.Message);
+                        return new string[] { ((int)FPMain.ErrReturn.Abend).ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") + " " + e.Message };
+                    }
                 }
                 book = appObj.Workbooks.Open(fileName, 0, false, Type.Missing, pw, pw);
                 book.Password = passwordVal;
