@@ -120,6 +120,18 @@ namespace FilePw.Tests
         }
 
         [Fact]
+        public void RemoveOpensADocxThatOfficeEncrypted()
+        {
+            string a = File_("fixture.docx");
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "office-protected.docx"), a);
+            Assert.Equal(0, Isolated.Command("/rp:" + List("rp.txt", a + ",Fixture-Pw1"), "/l:" + log, "/sm", "/b:OFF"));
+            Assert.Contains("SC," + a, Log());
+            using (var z = System.IO.Compression.ZipFile.OpenRead(a))
+            using (var r = new StreamReader(z.GetEntry("word/document.xml").Open()))
+                Assert.Contains("Reference text", r.ReadToEnd());
+        }
+
+        [Fact]
         public void GeneratedPasswordsGoToTheLedgerAndExportToCsv()
         {
             string a = Docx("a.docx");
@@ -229,6 +241,7 @@ namespace FilePw.Tests
             }
             string mail = File.ReadAllText(Directory.GetFiles(pickup, "*.eml").Single());
             Assert.Contains("admin@example.com", mail);
+            Assert.Contains("Subject: " + MultiCommon.CultureControl.GetResString("CLS_MAIL_SUBJECT") + " - (unprotected 1, errors 0)", mail);
         }
 
         [Fact]

@@ -53,12 +53,12 @@ namespace FilePw
         private static readonly byte[] BlkVerifierInput = { 0xfe, 0xa7, 0xd2, 0x76, 0x3b, 0x4b, 0x9e, 0x79 };
         /// <summary>
         /// Each of these block arrays is appended to a hash to derive a separate key or IV.
-        /// Encrypt, AgileSecretKey and DecryptAgile use the same arrays, so changing one breaks
-        /// decryption of every file written before the change.
+        /// Encrypt, AgileSecretKey and DecryptAgile use the same arrays, the values MS-OFFCRYPTO
+        /// fixes, so Office and other readers open what Encrypt writes, and this reads theirs.
         /// </summary>
         private static readonly byte[] BlkVerifierValue = { 0xd7, 0xaa, 0x0f, 0x6d, 0x30, 0x61, 0x34, 0x4e };
-        private static readonly byte[] BlkKeyValue = { 0x2B, 0x0c, 0x67, 0x8f, 0x8d, 0x98, 0xc0, 0xf7 };
-        private static readonly byte[] BlkHmacKey = { 0x72, 0xbc, 0x8e, 0x20, 0x17, 0x9e, 0xab, 0x93 };
+        private static readonly byte[] BlkKeyValue = { 0x14, 0x6e, 0x0b, 0xe7, 0xab, 0xac, 0xd0, 0xd6 };
+        private static readonly byte[] BlkHmacKey = { 0x5f, 0xb2, 0xad, 0x01, 0x0c, 0xb9, 0xe1, 0xf6 };
         private static readonly byte[] BlkHmacValue = { 0xa0, 0x67, 0x7f, 0x02, 0xb2, 0x2c, 0x84, 0x33 };
 
         /// <summary>ファイルが OOXML（zip）形式か。</summary>
