@@ -223,6 +223,27 @@ namespace FilePw.Tests
         }
 
         [Fact]
+        public void ASecondDiffRunInOneProcessComparesItsOwnRecords()
+        {
+            string a = Docx("a.docx");
+            try
+            {
+                FPDiff.StateFile = File_("out/state.csv");
+                foreach (string code in new[] { "UP", "PR" })
+                {
+                    Assert.Null(FPDiff.Load(dir));
+                    FPDiff.Record(a, code, null);
+                    Assert.True(FPDiff.Finish(true));
+                }
+                Assert.Equal("PW_ON", FPDiff.Rows.Single().Kind);
+            }
+            finally
+            {
+                FPDiff.StateFile = null;
+            }
+        }
+
+        [Fact]
         public void MailGoesToThePickupFolder()
         {
             string config = DRAVOLIXConfig.ConfigFilePath, saved = File.ReadAllText(config);

@@ -141,13 +141,17 @@ namespace FilePw
 		/// </summary>
 		public static string Load(string checkPath)
 		{
-			// Resets the previous-run data first, so every early return leaves hasPrev false and
-			// the maps empty.
+			// Resets the previous-run data and any earlier run's records first, so every early
+			// return leaves hasPrev false, prevTime empty and the maps empty.
 			target   = NormTarget(checkPath);
 			maskFlag = FPLog.Masking ? "1" : "0";
 			hasPrev  = false;
+			prevTime = "";
 			prev.Clear();
 			prevOrder.Clear();
+			cur.Clear();
+			curSet.Clear();
+			Rows.Clear();
 
 			string file;
 			try
