@@ -277,7 +277,7 @@ namespace FilePw
         /// </summary>
         private static void OnElapsed_TimersTimer(Object source, ElapsedEventArgs e)
         {
-            timer.Close();
+            timer.Stop();
             bTimeOut = true;
             var procs = Process.GetProcessesByName("powerpnt");
             int pid = ownPid;
@@ -345,14 +345,14 @@ namespace FilePw
                     MsoTriState.msoTrue,
                     MsoTriState.msoTrue,
                     MsoTriState.msoFalse);
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                 // A successful open is reported with the same Write code as a write-password
                 // failure.
                 dispMesg = new string[] { ((int)FPMain.ErrReturn.Write).ToString(), "" };
             }
             catch (Exception e)
             {
-                timer.Close();
+                timer.Stop();
                 // Checked in this order: wrong read password, wrong write password, timeout, and
                 // otherwise Abend with the raw message.
                 if (CheckErrStrings(msgVal_Read, e.Message))
@@ -479,12 +479,12 @@ namespace FilePw
                 // timer is stopped.
                 oPpt.Password = passwordVal;
                 oPpt.Save();
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                 dispMesg = new string[] { ((int)FPMain.ErrReturn.Success).ToString(), "" };
             }
             catch (Exception e)
             {
-                timer.Close();
+                timer.Stop();
                 // The backup is removed on any failure, so a backup only remains after a
                 // successful save.
                 if (rnam != null)

@@ -12,7 +12,7 @@ namespace FilePw
     {
         private static void OnElapsed_TimersTimer(object source, ElapsedEventArgs e)
         {
-            timer.Close();
+            timer.Stop();
             bTimeOut = true;
             int pid = ownPid;
             DateTime start = ownStart;

@@ -484,14 +484,14 @@ namespace FilePw
                 document = appObj.Documents.Open(
                         ref filename, ref oFalse, ref oTrue, ref oMissing, ref openPassword, ref openPassword, ref oMissing, ref oMissing,
                         ref oMissing, ref oMissing, ref oMissing, ref oFalse, ref oTrue, ref oMissing, ref oMissing, ref oMissing);
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                 // A successful open is reported with the same Write code as a write-password
                 // failure.
                 dispMesg = new string[] { ((int)FPMain.ErrReturn.Write).ToString(), "" };
             }
             catch (Exception e)
             {
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                                 // パスワードファイルか判別
                 if (CheckErrStrings(msgVal_Read, e.Message))
                 {
@@ -599,12 +599,12 @@ namespace FilePw
                 // nothing because the save came first.
                 document.Password = passwordVal;    // パスワード追加
                 document.Save();
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                 dispMesg = new string[] { ((int)FPMain.ErrReturn.Success).ToString(), "" };
             }
             catch (Exception e)
             {
-                timer.Close();  // タイマー停止
+                timer.Stop();  // タイマー停止
                 // The backup is removed on any failure, so a backup only remains after a
                 // successful save.
                 if (rnam != null)
