@@ -459,8 +459,9 @@ namespace FilePw
 
         /// <summary>
         /// Depth-first walk: the folder's own files first, then each subfolder. The root (depth 0)
-        /// is never dropped by /eob or /x. Any exception from listing or checking ends only this
-        /// folder's remaining work; an ER note is written and the parent goes on.
+        /// is never dropped by /eob or /x. A file whose check throws is logged as ER, as in the
+        /// parallel path; any other exception ends only this folder's remaining work, an ER note
+        /// is written and the parent goes on.
         /// </summary>
         private static void ListFilesRec(DirectoryInfo dirinfo, int depth = 0)
         {
@@ -497,8 +498,8 @@ namespace FilePw
             // try - catchはここに移動(固有ファイルのエラーでも処理続行させる）
             try
             {
-                // The try covers the whole folder, so a listing error or a failing file ends this
-                // folder and logs one ER note. Other folders are unaffected.
+                // The try covers the whole folder, so a listing error ends this folder and logs one
+                // ER note. Other folders are unaffected.
                 FileInfo[] fiAry = dirinfo.GetFiles();
                 foreach (FileInfo fi in fiAry)
                 {
@@ -520,7 +521,9 @@ namespace FilePw
                     FPOther.DebugLog(0, "FPBatch/ListFiles:201; fi=" + fi.ToString());
                     // Sequential path: each file is checked, logged and recorded at once, then the
                     // loop may sleep for the configured interval.
-                    string[] result = FPMain.CheckPassword(fi.FullName);
+                    string[] result;
+                    try { result = FPMain.CheckPassword(fi.FullName); }
+                    catch (Exception e) { result = new[] { (-11).ToString(), e.Message }; }
                     FPOther.DebugLog(0, "FPBatch/ListFiles:202; result[0]=" + (result != null ? result[0] : "null"));
                     string[] row;
                     // The /fi columns are built only when asked for. Purview and secret columns
@@ -1147,10 +1150,11 @@ namespace FilePw
         // 制限版でネットワークドライブ・UNC・リパースポイント配下かを判定
         public static bool CheckNwDrv(string fullName)
         {
-            // Only the limited edition can get true. A path starting with two backslashes is UNC;
-            // otherwise the first character is taken as a drive letter and DriveInfo reports
-            // whether it is a network drive. For example, a mapped Z: drive is excluded in the
-            // limited edition.
+            // Only the limited edition can get true. The path is made full first, so a relative
+            // one names its real drive. A path starting with two backslashes is UNC; otherwise the
+            // first character is taken as a drive letter and DriveInfo reports whether it is a
+            // network drive. For example, a mapped Z: drive is excluded in the limited edition.
+            fullName = Path.GetFullPath(fullName);
             if (fullName.Substring(0, 2) == "\\\\")
             {
                 if (FPOther.IsLimitedEdition) return true;        // UNC形式は対象外
@@ -1179,7 +1183,7 @@ namespace FilePw
             }
             if (ArgCheckPath != null)
             {
-                if (ArgCheckPath.Substring(0, 2) == "\\\\")
+                if (Path.GetFullPath(ArgCheckPath).Substring(0, 2) == "\\\\")
                 {
                     if (FPOther.IsLimitedEdition)
                     {
@@ -1189,7 +1193,7 @@ namespace FilePw
                 }
                 else
                 {
-                    DriveInfo folderDrv = new DriveInfo(ArgCheckPath.Substring(0, 1));  // ドライブレターの取得
+                    DriveInfo folderDrv = new DriveInfo(Path.GetFullPath(ArgCheckPath).Substring(0, 1));  // ドライブレターの取得
                     if (folderDrv.DriveType == DriveType.Network && FPOther.IsLimitedEdition)
                     {
                         Console.WriteLine(CultureControl.GetResString("CLS_PRG_ERR_NWDRV"));

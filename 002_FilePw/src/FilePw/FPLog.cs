@@ -204,9 +204,11 @@ namespace FilePw
                     char kind = cols[1][0];
                     _map[kind + "|" + cols[2].ToUpperInvariant()] = cols[0];
                     int num;
-                    // Digits two to five of each alias restore the counter, so F0012.docx sets F
-                    // to 12 and the next new file gets F0013.
-                    if (cols[0].Length >= 5 && int.TryParse(cols[0].Substring(1, 4), out num))
+                    // The digits after the kind letter restore the counter, so F0012.docx sets F
+                    // to 12 and the next new file gets F0013, and F10000 sets it to 10000.
+                    int end = 1;
+                    while (end < cols[0].Length && char.IsDigit(cols[0][end])) end++;
+                    if (cols[0].Length >= 5 && int.TryParse(cols[0].Substring(1, end - 1), out num))
                     {
                         int cur;
                         _count.TryGetValue(kind, out cur);

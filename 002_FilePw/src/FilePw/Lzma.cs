@@ -69,6 +69,7 @@ namespace FilePw
             // stream.
             l.InitRange(packed, 0, packed.Length);
             l.Decode(size);
+            if (l.outPos != size) throw new InvalidDataException("LZMA: size");
             return l.outBuf;
         }
 

@@ -269,7 +269,8 @@ namespace FilePw
                 // "/docMetadata/Label%20Info.xml" becomes "docMetadata/Label Info.xml".
                 ZipArchiveEntry lz = FindEntry(zip, System.Uri.UnescapeDataString(labelPath.Replace('\\', '/').TrimStart('/')));
                 if (lz != null && (ulong)lz.Length < MAX_PART)
-                    using (var s = lz.Open()) li = ReadLabelInfo(s);
+                    try { using (var s = lz.Open()) li = ReadLabelInfo(s); }
+                    catch (XmlException) { li = null; }
                 // An applied label in LabelInfo settles the answer without reading custom
                 // properties.
                 if (li != null && li.Applied)

@@ -140,7 +140,7 @@ namespace FilePw
         private readonly string title;
         private readonly DateTime created;
         /// <summary>
-        /// Set by Close and Dispose; after that, AddSheet throws and both methods skip repeat work.
+        /// Set by Close and Dispose; after that, AddSheet throws and Close skips repeat work.
         /// </summary>
         private bool closed;
 
@@ -471,7 +471,8 @@ namespace FilePw
 
         /// <summary>
         /// Writes every package-level part once all sheets are in, then finalizes the archive. The
-        /// closed flag is set first, so a second Close or a later Dispose does nothing.
+        /// closed flag is set first, so a second Close does nothing; a later Dispose still releases
+        /// an archive that a failed Close left open.
         /// </summary>
         public void Close()
         {
@@ -523,8 +524,8 @@ namespace FilePw
             });
             Part("docProps/app.xml", w =>
             {
-                w.WriteStartElement("Properties", NSR + "/extended-properties");
-                w.WriteElementString("Application", NSR + "/extended-properties", "File Password Checker");
+                w.WriteStartElement("Properties", "http://schemas.openxmlformats.org/officeDocument/2006/extended-properties");
+                w.WriteElementString("Application", "http://schemas.openxmlformats.org/officeDocument/2006/extended-properties", "File Password Checker");
                 w.WriteEndElement();
             });
             Part("xl/workbook.xml", w =>
@@ -818,11 +819,8 @@ namespace FilePw
         /// </summary>
         public void Dispose()
         {
-            if (!closed)
-            {
-                closed = true;
-                zip.Dispose();
-            }
+            closed = true;
+            zip.Dispose();
         }
 
         /// <summary>

@@ -35,6 +35,9 @@ namespace MultiCommon {
                 //Culture Change
                 System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo(lang);
                 System.Threading.Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(lang);
+                // A later failed change falls back to this one.
+                _culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                _uiculture = System.Threading.Thread.CurrentThread.CurrentUICulture;
                 reVal = true;
             }
             catch (System.Exception)
