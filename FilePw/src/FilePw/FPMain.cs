@@ -126,7 +126,7 @@ namespace FilePw
 
 		public static string[] CheckPassword(string fileName, bool allowOffice)
 		{
-			string[] resul = null;
+			string[] result = null;
 
 			// A name with no extension, or one whose upper-cased extension (".xlsx" becomes
 			// "XLSX") is not in extData, yields RET_EXCEPT with an empty message.
@@ -144,11 +144,11 @@ namespace FilePw
 							// Word is counted instead.
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 							}
 							else
 							{
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.XL_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.XL_ENG, allowOffice);
 							}
 							break;
 						case DRAVOLIXPrm.WD_ENG:
@@ -159,53 +159,53 @@ namespace FilePw
 								// such refused calls are not decremented.
 								if (Interlocked.Increment(ref freeCheckCounter) > MAX_FILES)
 								{
-									resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_FLIMIT") };
-									return resul;
+									result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_FLIMIT") };
+									return result;
 								}
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.WD_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.WD_ENG, allowOffice);
 								// Any real result keeps the reserved slot; only a null result,
 								// which comes back when the fast path could not decide and
 								// allowOffice is false, gives the slot back so a later retry of
 								// the same file is not counted twice.
-								if (resul != null)
+								if (result != null)
 								{
-									return resul;
+									return result;
 								}
 								Interlocked.Decrement(ref freeCheckCounter);
 							}
 							else
 							{
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.WD_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.WD_ENG, allowOffice);
 							}
 							break;
 						case DRAVOLIXPrm.PW_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 							}
 							else
 							{
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.PW_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.PW_ENG, allowOffice);
 							}
 							break;
 						case DRAVOLIXPrm.ZP_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 							}
 							else
 							{
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.ZP_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.ZP_ENG, allowOffice);
 							}
 							break;
 						case DRAVOLIXPrm.PD_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 							}
 							else
 							{
-								resul = CheckByEngine(fileName, DRAVOLIXPrm.PD_ENG, allowOffice);
+								result = CheckByEngine(fileName, DRAVOLIXPrm.PD_ENG, allowOffice);
 							}
 							break;
 						// These kinds are matched by literal strings and never reach Office
@@ -215,31 +215,31 @@ namespace FilePw
 						case "ODF":
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resul = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 							}
 							else
 							{
-								resul = CheckByFormat(fileName, DRAVOLIXPrm.extData[ext]);
+								result = CheckByFormat(fileName, DRAVOLIXPrm.extData[ext]);
 							}
 							break;
 						default:
 							// The extension is known but maps to a kind this switch does not
 							// handle.
-							resul = new string[2] { RET_EXCEPT.ToString(), "" };
+							result = new string[2] { RET_EXCEPT.ToString(), "" };
 							break;
 					}
 				}
 				else
 				{
-					resul = new string[2] { RET_EXCEPT.ToString(), "" };
+					result = new string[2] { RET_EXCEPT.ToString(), "" };
 				}
 			}
 			else
 			{
-				resul = new string[2] { RET_EXCEPT.ToString(), "" };
+				result = new string[2] { RET_EXCEPT.ToString(), "" };
 			}
 
-			return resul;
+			return result;
 		}
 
 		/// <summary>
@@ -451,7 +451,7 @@ namespace FilePw
 
         private static string[] SetPasswordCore(string fileName, string passwordVal, bool allowOffice = true)
         {
-            string[] resu = null;
+            string[] result = null;
 
             // In the free edition without Office this returns null at once, before the check-only
             // test, so the Word branch below always runs with allowOffice true in the free
@@ -479,24 +479,24 @@ namespace FilePw
                         case DRAVOLIXPrm.XL_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resu = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 								break;
 							}
 							// A null from SetByOfficeCrypto means the fast path is off or the file
 							// is a non-OOXML file that is not yet protected, so Office automation
 							// is tried when allowed, and otherwise null is passed on.
-							resu = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.XL_ENG);
-							if (resu == null)
+							result = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.XL_ENG);
+							if (result == null)
 							{
 								if (allowOffice)
 								{
-									resu = TypeExcel.appEnable
+									result = TypeExcel.appEnable
 										? TypeExcel.SetPasswordByType(fileName, passwordVal)
 										: new string[] { RET_CANT_PROSESS.ToString(), "" };
 								}
 								else
 								{
-									resu = null;
+									result = null;
 								}
 							}
                             break;
@@ -509,33 +509,33 @@ namespace FilePw
 								freeSetCounter++;
 								if (freeSetCounter <= MAX_FILES)
 								{
-									resu = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.WD_ENG);
-									if (resu == null)
+									result = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.WD_ENG);
+									if (result == null)
 									{
-										resu = TypeWord.appEnable
+										result = TypeWord.appEnable
 											? TypeWord.SetPasswordByType(fileName, passwordVal)
 											: new string[] { RET_CANT_PROSESS.ToString(), "" };
 									}
 								}
 								else
 								{
-									resu = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_FLIMIT") };
+									result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_FLIMIT") };
 								}
 							}
 							else
 							{
-								resu = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.WD_ENG);
-								if (resu == null)
+								result = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.WD_ENG);
+								if (result == null)
 								{
 									if (allowOffice)
 									{
-										resu = TypeWord.appEnable
+										result = TypeWord.appEnable
 											? TypeWord.SetPasswordByType(fileName, passwordVal)
 											: new string[] { RET_CANT_PROSESS.ToString(), "" };
 									}
 									else
 									{
-										resu = null;
+										result = null;
 									}
 								}
 							}
@@ -543,26 +543,26 @@ namespace FilePw
 						case DRAVOLIXPrm.PW_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resu = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 								break;
 							}
-							resu = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.PW_ENG);
-							if (resu == null)
+							result = SetByOfficeCrypto(fileName, passwordVal, DRAVOLIXPrm.PW_ENG);
+							if (result == null)
 							{
 								// Without Office this returns null before asking about PowerPoint,
 								// so no PowerPoint process is queried.
 								if (!allowOffice)
 								{
-									resu = null;
+									result = null;
 								}
 								else if (PowerPointInUse())
 								{
 									// 既存の PowerPoint を奪い取らない。
-									resu = new string[] { RET_ERROR.ToString(), CultureControl.GetResString("CLS_ALL_MSG_OTHERRUN") };
+									result = new string[] { RET_ERROR.ToString(), CultureControl.GetResString("CLS_ALL_MSG_OTHERRUN") };
 								}
 								else
 								{
-									resu = TypePPoint.appEnable
+									result = TypePPoint.appEnable
 										? TypePPoint.SetPasswordByType(fileName, passwordVal)
 										: new string[] { RET_CANT_PROSESS.ToString(), "" };
 								}
@@ -571,7 +571,7 @@ namespace FilePw
                         case DRAVOLIXPrm.ZP_ENG:
                             if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
                             {
-                                resu = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+                                result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
                                 break;
                             }
 
@@ -579,37 +579,37 @@ namespace FilePw
                             // by returning null; in every other case TypeZip writes the password.
                             if (!allowOffice && GConVal.conVal != null && GConVal.conVal.SMode != null)
                             {
-                                resu = null;
+                                result = null;
                                 break;
                             }
 
-                            resu = TypeZip.SetPasswordByType(fileName, passwordVal);
+                            result = TypeZip.SetPasswordByType(fileName, passwordVal);
                             break;
 						case DRAVOLIXPrm.PD_ENG:
 							if ((int)GlobalPIDValues.pidValues.Edition == FPProgRes.PRODUCT_FPSLITE)
 							{
-								resu = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
+								result = new string[2] { RET_FREELIMIT.ToString(), CultureControl.GetResString("CLS_ALL_MSG_EXCLUD") };
 								break;
 							}
 
-							resu = TypePDF.SetPasswordByType(fileName, passwordVal);
+							result = TypePDF.SetPasswordByType(fileName, passwordVal);
 							break;
 						default:
-                            resu = new string[2] { RET_EXCEPT.ToString(), "" };
+                            result = new string[2] { RET_EXCEPT.ToString(), "" };
                             break;
                     }
                 }
                 else
                 {
-                    resu = new string[2] { RET_EXCEPT.ToString(), "" };
+                    result = new string[2] { RET_EXCEPT.ToString(), "" };
                 }
             }
             else
             {
-                resu = new string[2] { RET_EXCEPT.ToString(), "" };
+                result = new string[2] { RET_EXCEPT.ToString(), "" };
             }
 
-            return resu;
+            return result;
         }
 
         /// <summary>
@@ -740,11 +740,11 @@ namespace FilePw
 		/// <param name="newPassword">新パスワード。null なら解除。</param>
 		public static string[] ChangePassword(string fileName, string oldPassword, string newPassword)
 		{
-			string[] resu = ChangePasswordCore(fileName, oldPassword, newPassword);
+			string[] result = ChangePasswordCore(fileName, oldPassword, newPassword);
 			// A null new password is logged as REMOVE and anything else as CHANGE, whatever the
 			// result was.
-			FPLog.ChangeOp(fileName, resu, newPassword == null ? "REMOVE" : "CHANGE");
-			return resu;
+			FPLog.ChangeOp(fileName, result, newPassword == null ? "REMOVE" : "CHANGE");
+			return result;
 		}
 
 		private static string[] ChangePasswordCore(string fileName, string oldPassword, string newPassword)

@@ -157,7 +157,7 @@ namespace FilePw
 			if (EobPath.IsUrl(p))
 			{
 				int rs = p.IndexOf("://", StringComparison.Ordinal) + 3;
-				return p.IndexOf('/', rs) < 0 ? (string)null : p.Substring(0, p.LastIndexOf('/'));
+				return p.IndexOf('/', rs) < 0 ? null : p.Substring(0, p.LastIndexOf('/'));
 			}
 			int i = p.LastIndexOf('\\');
 			if (i < 0) return null;							// 区切りが無ければこれ以上さかのぼれない
@@ -389,7 +389,7 @@ namespace FilePw
 			R(8, C(FPLog.Masking ? val[4] : val[5], 2));
 			// When diff is off, this row reuses the same off text as the exclusion row.
 			R(9, FPDiff.Enabled
-				? C(FPDiff.HasPrev ? string.Format(val[6], (object)FPDiff.PrevTime) : Res("CLS_PRG_LOG_DIFF_FIRST"), 2)
+				? C(FPDiff.HasPrev ? string.Format(val[6], FPDiff.PrevTime) : Res("CLS_PRG_LOG_DIFF_FIRST"), 2)
 				: C(val[3], 2));		// 前回結果との差分は未使用
 			sum.Add(null);
 
