@@ -404,7 +404,7 @@ namespace FilePw
                 // An exception is stored as result code -11 with its message, which
                 // CheckResultLine later shows as ER, so one bad file does not stop the batch.
                 try { p.Result = FPMain.CheckPassword(p.Path, false); }
-                catch (Exception e) { p.Result = new[] { (-11).ToString(), e.Message }; }
+                catch (Exception e) { p.Result = new[] { FPMain.RET_ERROR.ToString(), e.Message }; }
                 if (p.Result != null)
                     p.Purview = PurviewCheck.ForResult(p.Path, p.Result);
                 if (p.Result != null)
@@ -434,7 +434,7 @@ namespace FilePw
                 if (p.Result == null)
                 {
                     try { p.Result = FPMain.CheckPassword(p.Path); }
-                    catch (Exception e) { p.Result = new[] { (-11).ToString(), e.Message }; }
+                    catch (Exception e) { p.Result = new[] { FPMain.RET_ERROR.ToString(), e.Message }; }
                     p.Purview = PurviewCheck.ForResult(p.Path, p.Result);
                     p.Secret = SecretScan.ForResult(p.Path, p.Result);
                 }
@@ -523,7 +523,7 @@ namespace FilePw
                     // loop may sleep for the configured interval.
                     string[] result;
                     try { result = FPMain.CheckPassword(fi.FullName); }
-                    catch (Exception e) { result = new[] { (-11).ToString(), e.Message }; }
+                    catch (Exception e) { result = new[] { FPMain.RET_ERROR.ToString(), e.Message }; }
                     FPOther.DebugLog(0, "FPBatch/ListFiles:202; result[0]=" + (result != null ? result[0] : "null"));
                     string[] row;
                     // The /fi columns are built only when asked for. Purview and secret columns
@@ -621,8 +621,8 @@ namespace FilePw
             // Maps -2 to UP and -1 to PR. Any other number, a missing first element or non-numeric
             // text gives null.
             if (result == null || result.Length == 0 || !int.TryParse(result[0], out int code)) return null;
-            return code == -2 ? "UP"
-                : code == -1 ? "PR"
+            return code == FPMain.RET_UNPROTECT ? "UP"
+                : code == FPMain.RET_PROTECT ? "PR"
                 : null;
         }
 
@@ -676,15 +676,15 @@ namespace FilePw
             string status;
             switch (int.Parse(result[0]))
             {
-                case -1: status = "PR"; break;
+                case FPMain.RET_PROTECT: status = "PR"; break;
                 // Interlocked keeps the unprotected count correct even if this runs on several
                 // threads at once.
-                case -2: status = "UP"; Interlocked.Increment(ref UnprotectedCount); break;
-                case -13: case -11: case -7:
+                case FPMain.RET_UNPROTECT: status = "UP"; Interlocked.Increment(ref UnprotectedCount); break;
+                case FPMain.RET_TIMEOUT: case FPMain.RET_ERROR: case FPMain.RET_BAD_FILE:
                     status = "ER"; break;
-                case -3: status = "--"; break;
-                case -14: status = "LM"; break;
-                case -12: status = "CP"; break;
+                case FPMain.RET_EXCEPT: status = "--"; break;
+                case FPMain.RET_FREELIMIT: status = "LM"; break;
+                case FPMain.RET_CANT_PROSESS: status = "CP"; break;
                 default:
                     // Any other code that carries a message becomes a note line, written with a
                     // leading space as " --:message". Without a message it falls through to the
@@ -788,11 +788,11 @@ namespace FilePw
             if (result == null) return "ER";
             switch (int.Parse(result[0]))
             {
-                case -4: return "SC";
-                case -7: return "ER";
-                case -11: return "ER";
-                case -14: return "LM";
-                case -12: return "CP";
+                case FPMain.RET_SET_SUCCESS: return "SC";
+                case FPMain.RET_BAD_FILE: return "ER";
+                case FPMain.RET_ERROR: return "ER";
+                case FPMain.RET_FREELIMIT: return "LM";
+                case FPMain.RET_CANT_PROSESS: return "CP";
                 default: return "--";
             }
         }
@@ -802,7 +802,7 @@ namespace FilePw
         {
             // Result used when a ledger entry could not be written. Code -11 makes LogSetResult
             // print ER with the ledger message.
-            return new[] { (-11).ToString(), CultureControl.GetResString("CLS_LEDGER_ERR_ENTRY") };
+            return new[] { FPMain.RET_ERROR.ToString(), CultureControl.GetResString("CLS_LEDGER_ERR_ENTRY") };
         }
 
         // 台帳entry→設定→台帳へ結果の順（entry記録に失敗したら設定しない）
@@ -1123,22 +1123,22 @@ namespace FilePw
             if (result == null) { LogResult("ER", "", path); return; }
             switch (int.Parse(result[0]))
             {
-                case -4: // 設定成功
+                case FPMain.RET_SET_SUCCESS: // 設定成功
                     LogResult("SC", result[1], path);
                     break;
-                case -7:
+                case FPMain.RET_BAD_FILE:
                     LogResult("ER", result[1], path); //ダイアログ・ログ表示用を使用
                     break;
-                case -11:
+                case FPMain.RET_ERROR:
                     LogResult("ER", result[1], path); //ダイアログ・ログ表示用を使用
                     break;
-                case -3: // 非サポートファイル
+                case FPMain.RET_EXCEPT: // 非サポートファイル
                     LogResult("--", result[1], path);
                     break;
-                case -14: // 制限版のネットワークドライブ対象外
+                case FPMain.RET_FREELIMIT: // 制限版のネットワークドライブ対象外
                     LogResult("LM", result[1], path);
                     break;
-                case -12:
+                case FPMain.RET_CANT_PROSESS:
                     LogResult("CP", result[1], path);
                     break;
                 default:

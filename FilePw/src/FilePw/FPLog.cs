@@ -224,7 +224,7 @@ namespace FilePw
             if (GConVal.conVal == null || !GConVal.conVal.LogEnabled) return;
             // Only a first result element equal to -4 counts as success; any other value is logged
             // as NG: followed by that value.
-            bool ok = result != null && result[0] == (-4).ToString();
+            bool ok = result != null && result[0] == FPMain.RET_SET_SUCCESS.ToString();
             var cols = new List<string>
             {
                 DateTime.Now.ToString(),
@@ -249,7 +249,7 @@ namespace FilePw
         public static void ChangeOp(string fileName, string[] result, string op)
         {
             if (GConVal.conVal == null || !GConVal.conVal.LogEnabled) return;
-            bool ok = result != null && result[0] == (-4).ToString();
+            bool ok = result != null && result[0] == FPMain.RET_SET_SUCCESS.ToString();
             var cols = new List<string>
             {
                 DateTime.Now.ToString(),

@@ -71,12 +71,12 @@ namespace FilePw
 
 		private static string[] Protect()
 		{
-			return new string[] { (-1).ToString(), "" };
+			return new string[] { FPMain.RET_PROTECT.ToString(), "" };
 		}
 
 		private static string[] Unprotect()
 		{
-			return new string[] { (-2).ToString(), "" };
+			return new string[] { FPMain.RET_UNPROTECT.ToString(), "" };
 		}
 
 		/// <summary>宣言と実体が違うので受け付けない</summary>
@@ -85,7 +85,7 @@ namespace FilePw
 			// Any kind other than 7z or RAR gets the ODF message.
 			string res = kind == KIND_7Z ? "CLS_ALL_MSG_NOT7Z"
 				: (kind == KIND_RAR ? "CLS_ALL_MSG_NOTRAR" : "CLS_ALL_MSG_NOTODF");
-			return new string[] { (-7).ToString(), MultiCommon.CultureControl.GetResString(res) };
+			return new string[] { FPMain.RET_BAD_FILE.ToString(), MultiCommon.CultureControl.GetResString(res) };
 		}
 
 		/// <summary>先頭と宣言が違うファイルをなりすましと見て拾わない</summary>

@@ -84,14 +84,14 @@ namespace FilePw
             // An exception thrown by FastCheck is returned as code -11 with its message, and
             // nothing is written.
             try { fastJudge = Alsarex.Shared.FastCheck.Check(fileName, kind); }
-            catch (Exception e) { return new string[] { (-11).ToString(), e.Message }; }
-            if (fastJudge == null) { return new string[] { (-7).ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
+            catch (Exception e) { return new string[] { FPMain.RET_ERROR.ToString(), e.Message }; }
+            if (fastJudge == null) { return new string[] { FPMain.RET_BAD_FILE.ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
             int code = int.Parse(fastJudge[0]);
             // -1 is treated as "already has a read password" and is reported as -5.
-            if (code == -1) { return new string[] { (-5).ToString(), CultureControl.GetResString("CLS_ALL_MSG_ALREADY_READPW") }; }
+            if (code == FPMain.RET_PROTECT) { return new string[] { FPMain.RET_ALREADY_SET.ToString(), CultureControl.GetResString("CLS_ALL_MSG_ALREADY_READPW") }; }
             // Any code other than -1 and -2 is passed back unchanged. Only -2 goes on to
             // encryption.
-            if (code != -2) { return fastJudge; }
+            if (code != FPMain.RET_UNPROTECT) { return fastJudge; }
             // A null current password makes EncryptAndReplace read the file bytes as a plain
             // package.
             return EncryptAndReplace(fileName, null, passwordVal, kind);
@@ -129,7 +129,7 @@ namespace FilePw
                 // The decrypted bytes must start with the zip signature; anything else is reported
                 // as a bad file (-7).
                 if (package == null || package.Length < 4 || package[0] != 0x50 || package[1] != 0x4B || package[2] != 3 || package[3] != 4)
-                { return new string[] { (-7).ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
+                { return new string[] { FPMain.RET_BAD_FILE.ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
 
                 // With a null new password, the decrypted package is written as it is, which
                 // removes the password.
@@ -156,7 +156,7 @@ namespace FilePw
             {
                 FPOther.DebugLog(e.HResult, "OfficeCrypto.ChangePassword: " + e.Message + " -> " + fileName);
                 // Newlines are turned into spaces so the message stays on one line for the caller.
-                return new string[] { (-11).ToString(), e.Message.Replace('\n', ' ') };
+                return new string[] { FPMain.RET_ERROR.ToString(), e.Message.Replace('\n', ' ') };
             }
             finally
             {
@@ -214,14 +214,14 @@ namespace FilePw
                     // Same zip-signature check as in ChangePassword. A file that is not encrypted
                     // with currentPassword also ends up here, because Decrypt returns null.
                     if (package == null || package.Length < 4 || package[0] != 0x50 || package[1] != 0x4B || package[2] != 3 || package[3] != 4)
-                    { return new string[] { (-7).ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
+                    { return new string[] { FPMain.RET_BAD_FILE.ToString(), CultureControl.GetResString("CLS_ALL_MSG_BADFILE") }; }
                 }
 
                 // Write protection is read from the plain package, before any encryption work is
                 // done.
                 var writePw = HasWritePassword(package);
                 if (writePw == true)
-                { return new string[] { (-11).ToString(), CultureControl.GetResString("CLS_ALL_MSG_WRITE_PW") }; }
+                { return new string[] { FPMain.RET_ERROR.ToString(), CultureControl.GetResString("CLS_ALL_MSG_WRITE_PW") }; }
                 // An undecidable result returns null rather than a code array, and nothing is
                 // written.
                 if (writePw == null) { return null; }
@@ -238,7 +238,7 @@ namespace FilePw
                 var back = Decrypt(tmp, passwordVal);
                 // FastCheck must now report -1, and the decrypted bytes must equal the original
                 // package.
-                if (judge == null || int.Parse(judge[0]) != -1
+                if (judge == null || int.Parse(judge[0]) != FPMain.RET_PROTECT
                     || back == null || !back.SequenceEqual(package))
                 { throw new InvalidDataException(CultureControl.GetResString("CLS_ALL_MSG_PDF_VERIFYFAIL")); }
 
@@ -247,18 +247,18 @@ namespace FilePw
                 if (GConVal.conVal.BackupMode)
                 {
                     renName = FPMain.GetRenName(fileName);
-                    if (renName == null) { return new string[] { (-11).ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") }; }
+                    if (renName == null) { return new string[] { FPMain.RET_ERROR.ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") }; }
                     // File.Copy without overwrite fails if renName already exists. That failure is
                     // reported as a rename failure and stops the operation.
                     try { File.Copy(fileName, renName); }
-                    catch (Exception e) { FPOther.DebugLog(e.HResult, e.Message); renName = null; return new string[] { (-11).ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") + " " + e.Message }; }
+                    catch (Exception e) { FPOther.DebugLog(e.HResult, e.Message); renName = null; return new string[] { FPMain.RET_ERROR.ToString(), CultureControl.GetResString("CLS_ALL_MSG_RENFAILED") + " " + e.Message }; }
                 }
 
                 // A null backup argument means File.Replace keeps no copy of its own. Afterwards
                 // tmp no longer exists, so the finally block does nothing.
                 File.Replace(tmp, fileName, null);
                 // -4 with an empty message is the success result.
-                return new string[] { (-4).ToString(), "" };
+                return new string[] { FPMain.RET_SET_SUCCESS.ToString(), "" };
             }
             catch (Exception e)
             {
@@ -266,7 +266,7 @@ namespace FilePw
                 // Removes a backup made by this call when a later step failed, since the original
                 // was not replaced.
                 if (renName != null) { try { File.Delete(renName); } catch { } }
-                return new string[] { (-11).ToString(), e.Message.Replace('\n', ' ') };
+                return new string[] { FPMain.RET_ERROR.ToString(), e.Message.Replace('\n', ' ') };
             }
             finally
             {
