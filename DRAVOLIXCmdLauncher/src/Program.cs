@@ -52,15 +52,15 @@ namespace DRAVOLIX.CmdLauncher
                 Stream stdout = Console.OpenStandardOutput();
                 Stream stderr = Console.OpenStandardError();
                 // Read once and shared by both copier threads.
-                bool IsUtf8 = IsUtf8Console();
+                bool utf8 = IsUtf8Console();
 
                 Thread outputCopier = new Thread(delegate()
                 {
-                    Copy(process.StandardOutput.BaseStream, stdout, IsUtf8);
+                    Copy(process.StandardOutput.BaseStream, stdout, utf8);
                 });
                 Thread errorCopier = new Thread(delegate()
                 {
-                    Copy(process.StandardError.BaseStream, stderr, IsUtf8);
+                    Copy(process.StandardError.BaseStream, stderr, utf8);
                 });
                 outputCopier.Start();
                 errorCopier.Start();
@@ -93,7 +93,7 @@ namespace DRAVOLIX.CmdLauncher
             }
         }
 
-        internal static void Copy(Stream from, Stream to, bool Utf8)
+        internal static void Copy(Stream from, Stream to, bool utf8)
         {
             byte[] buffer = new byte[4096];
             // Counts the bytes of an incomplete character kept at the start of the buffer; the
@@ -108,7 +108,7 @@ namespace DRAVOLIX.CmdLauncher
                     // Example: a read leaves 10 bytes ending in E2 82, the first two bytes of a
                     // three-byte character. Copy writes 8 bytes and moves the 2 leftover bytes to
                     // the front.
-                    int completeLength = Utf8
+                    int completeLength = utf8
                         ? CompleteUtf8Length(buffer, available)
                         : available;
                     if (completeLength > 0)
